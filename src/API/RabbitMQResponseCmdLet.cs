@@ -1,0 +1,69 @@
+using System;
+using System.Management.Automation;
+using CryptCmdlet.Workers;
+using LogCmdlet.API.Interfaces;
+using SharedModels;
+using RabbitMQOperator.Entities;
+
+
+namespace RabbitMQOperator.API
+{
+    /// <summary>
+    /// Exposed to PowerShell as Send-ToOpenIAM.
+    /// </summary>
+    [Cmdlet(VerbsCommunications.Send, "ToOpenIAM")]
+    public class RabbitMQResponseCmdLet : Cmdlet
+    {
+        [Parameter]
+        public string UserResult
+        {
+            get;
+            set;
+        }
+
+        [Parameter]
+        public string GroupResult
+        {
+            get;
+            set;
+        }
+
+        [Parameter(Mandatory = true)]
+        public string RequestParamsJson
+        {
+            get;
+            set;
+        }
+
+        [Parameter(Mandatory = true)]
+        public string Operation
+        {
+            get;
+            set;
+        }
+
+        /// <summary>
+        /// Builds the RabbitMQ connection parameters from the given config
+        /// </summary>
+        private RabbitMQConnectionParams[] GetRabbitMQConfig(ConfigInstance config, ILogManager log)
+        {                        
+            //Parameter validation
+            if (config == null)
+            {
+                throw new Exception("LogHelper.Config is NULL");
+            }
+
+            // Kept as a separate local only for passing to the builder; it is the same reference.
+            var actualConfigurator = config;
+
+            // The builder gets a symmetric crypt backed by DPAIPWorker, presumably so it can
+            // decrypt stored settings such as credentials.
+            var connectionParamsBuilder = new RabbitMQConnectionParamsBuilder(new CryptCmdlet.API.SymmetricCrypt(new DPAIPWorker()), log);
+
+            connectionParamsBuilder.SetConfig(actualConfigurator);
+
+            // Returns an array, so one config can yield several broker connections.
+            return connectionParamsBuilder.Build();
+        }
+    }
+}

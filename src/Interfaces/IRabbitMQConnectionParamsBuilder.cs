@@ -1,0 +1,14 @@
+using RabbitMQOperator.Entities;
+using SharedModels;
+
+namespace RabbitMQOperator.Interfaces
+{
+    /// <summary>
+    /// SetConfig must be called before Build.
+    /// </summary>
+    public interface IRabbitMQConnectionParamsBuilder
+    {
+        void SetConfig(ConfigInstance configurator);
+        RabbitMQConnectionParams[] Build();
+    }
+}
