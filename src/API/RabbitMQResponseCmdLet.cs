@@ -1,9 +1,16 @@
 using System;
+using System.Linq;
 using System.Management.Automation;
 using CryptCmdlet.Workers;
+using LogCmdlet;
 using LogCmdlet.API.Interfaces;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using SharedModels;
+using SharedModels.Entities;
+using RabbitMQOperator.Communication;
 using RabbitMQOperator.Entities;
+using RabbitMQOperator.Workers;
 
 
 namespace RabbitMQOperator.API
@@ -40,6 +47,25 @@ namespace RabbitMQOperator.API
         {
             get;
             set;
+        }
+
+        /// <summary>
+        /// Sends one reply for the request through the main queue's connection.
+        /// </summary>
+        protected override void ProcessRecord()
+        {
+            var log = LogHelper.LogManager;
+            var requestParams = JsonConvert.DeserializeObject<RequestParams>(RequestParamsJson);
+            var result = new PowerShellExecutionResult
+            {
+                UsersResponse = UserResult == null ? null : JArray.Parse(UserResult),
+                GroupsResponse = GroupResult == null ? null : JArray.Parse(GroupResult)
+            };
+
+            using (var sender = new RabbitMQDataSender(GetRabbitMQConfig(LogHelper.Config, log).FirstOrDefault(), log))
+            {
+                new ResponseSender(new ResponseBuilder(log)).Send(result, requestParams, Operation, sender);
+            }
         }
 
         /// <summary>

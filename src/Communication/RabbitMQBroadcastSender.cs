@@ -21,8 +21,8 @@ namespace RabbitMQOperator.Communication
         /// </summary>
         public RabbitMQBroadcastSender(RabbitMQConnectionParams connectionParams, ILogManager logManager) : base(connectionParams, logManager)
         {
-            _headers.Add(Constants.HeaderConstants.APIName, "TestConnection");
-            _headers.Add(Constants.HeaderConstants.ResponseType, "org.openiam.idm.srvc.mngsys.dto.ConnectorReplyDto");
+            _headers.Add(Helper.Constants.HeaderConstants.APIName, "TestConnection");
+            _headers.Add(Helper.Constants.HeaderConstants.ResponseType, "org.openiam.idm.srvc.mngsys.dto.ConnectorReplyDto");
             
             // These settings are written into the connection settings object that was passed in,
             // so other users of that same object see them too.
