@@ -22,7 +22,7 @@ namespace RabbitMQOperator.Communication
         public BaseRabbitMQSender(RabbitMQConnectionParams connectorParams, ILogManager logManager)
         {
             _logManager = logManager ?? throw new ArgumentNullException($"logManager should be set for '{nameof(BaseRabbitMQSender)}' ctor");
-            _connectionParams = connectorParams ?? throw new ArgumentNullException($"connectorParams cannot be null at ctor {nameof(BaseRabbitMQSender)}", nameof(connectorParams));
+            _connectionParams = connectorParams ?? throw new ArgumentNullException(nameof(connectorParams), $"connectorParams cannot be null at ctor {nameof(BaseRabbitMQSender)}");
             _headers = new Dictionary<string, object>();
         }
 

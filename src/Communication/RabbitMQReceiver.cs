@@ -196,12 +196,23 @@ namespace RabbitMQOperator.Communication
         {
             Disconnect();
 
-            _brokerCredentials = connectionPatams as RabbitMQConnectionParams;
+            // A deep copy and the broadcast rewrite, as in the ctor.
+            _brokerCredentials = (connectionPatams as RabbitMQConnectionParams)?.DeepCopy();
 
             if (_brokerCredentials == null)
             {
                 OnError?.Invoke(this, "Cannot cast new connectionPatams to RabbitMQConnectionParams at SetConnectionParams. Connection cannot be established");
                 return;
+            }
+
+            if (_receiverType == CommunicationType.BroadcastDashboard)
+            {
+                _brokerCredentials.ExchangeName = "CONNECTOR_BROADCAST_EXCHANGE";
+                _brokerCredentials.RoutingKey = $"*.{_brokerCredentials.SendQueueName}.*";
+                _brokerCredentials.Durable = false;
+                _brokerCredentials.Exclusive = false;
+                _brokerCredentials.AutoDelete = true;
+                _brokerCredentials.SendQueueName = "BROADCAST_QUEUE_" + Helper.Constants.ConnectorGuid.ToString();
             }
 
             Connect();
@@ -280,9 +291,7 @@ namespace RabbitMQOperator.Communication
 
         public void Disconnect()
         {
-            // Throws if _brokerCredentials is null, for example after Dispose or after a failed
-            // SetConnectionParams.
-            _logManager?.WriteDBLog(0, $"Running Disconnect for RabbitMQ receiver type '{_receiverType}', queue:  {_brokerCredentials.SendQueueName}");
+            _logManager?.WriteDBLog(0, $"Running Disconnect for RabbitMQ receiver type '{_receiverType}', queue:  {_brokerCredentials?.SendQueueName}");
             if (_consumer != null)
             {
                 _consumer.Received -= Consumer_Received;
@@ -300,6 +309,9 @@ namespace RabbitMQOperator.Communication
             {
                 _connection.Close();
             }
+            // Disposing also stops the recovery of a connection that the broker dropped.
+            _connection?.Dispose();
+            _connection = null;
         }
 
         public void Dispose()

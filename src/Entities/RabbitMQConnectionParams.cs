@@ -123,11 +123,14 @@ namespace RabbitMQOperator.Entities
             this.Port = connectionParams.Port;
             this.PrefetchCount = connectionParams.PrefetchCount;
             this.IsTLSEnabled = connectionParams.IsTLSEnabled;
+            this.QueueType = connectionParams.QueueType;
+            this.Arguments = new Dictionary<string, object>(connectionParams.Arguments);
+            this._crypt = connectionParams._crypt;
         }
 
         /// <summary>
-        /// Compares all strings, including the password, without regard to case. Null strings on
-        /// this instance would throw.
+        /// Compares all strings, including the password, without regard to case; null strings
+        /// are equal only to null.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -135,12 +138,12 @@ namespace RabbitMQOperator.Entities
             if (ReferenceEquals(this, obj)) return true;
             var castedObj = obj as RabbitMQConnectionParams;
             if (castedObj == null) return false;
-            return (this.BrokerHost.Equals(castedObj.BrokerHost, StringComparison.InvariantCultureIgnoreCase)
-                && this.BrokerUsername.Equals(castedObj.BrokerUsername, StringComparison.InvariantCultureIgnoreCase)
-                && this.BrokerPassword.Equals(castedObj.BrokerPassword, StringComparison.InvariantCultureIgnoreCase)
-                && this.BrokerVirtualHost.Equals(castedObj.BrokerVirtualHost, StringComparison.InvariantCultureIgnoreCase)
-                && this.SendQueueName.Equals(castedObj.SendQueueName, StringComparison.InvariantCultureIgnoreCase)
-                && this.ReceiveQueueName.Equals(castedObj.ReceiveQueueName, StringComparison.InvariantCultureIgnoreCase)
+            return (string.Equals(this.BrokerHost, castedObj.BrokerHost, StringComparison.InvariantCultureIgnoreCase)
+                && string.Equals(this.BrokerUsername, castedObj.BrokerUsername, StringComparison.InvariantCultureIgnoreCase)
+                && string.Equals(this.BrokerPassword, castedObj.BrokerPassword, StringComparison.InvariantCultureIgnoreCase)
+                && string.Equals(this.BrokerVirtualHost, castedObj.BrokerVirtualHost, StringComparison.InvariantCultureIgnoreCase)
+                && string.Equals(this.SendQueueName, castedObj.SendQueueName, StringComparison.InvariantCultureIgnoreCase)
+                && string.Equals(this.ReceiveQueueName, castedObj.ReceiveQueueName, StringComparison.InvariantCultureIgnoreCase)
                 && this.Port == castedObj.Port
                 && this.IsTLSEnabled == castedObj.IsTLSEnabled
                 && this.PrefetchCount == castedObj.PrefetchCount);
@@ -150,7 +153,7 @@ namespace RabbitMQOperator.Entities
         {
             // Hashes the host, or an empty string plus the user name when the host is null, so
             // objects that are equal hash alike.
-            return (BrokerHost ?? (string.Empty + BrokerUsername)).GetHashCode();
+            return StringComparer.InvariantCultureIgnoreCase.GetHashCode(BrokerHost ?? (string.Empty + BrokerUsername));
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Text;
 using RabbitMQ.Client;
 
@@ -31,6 +32,9 @@ namespace RabbitMQOperator.Tests
             var result = channel.BasicGet(queue, true);
             return result == null ? null : (result.BasicProperties, Encoding.UTF8.GetString(result.Body.ToArray()));
         }
+
+        /// <summary>Runs rabbitmqctl, as the broker's operator would.</summary>
+        public static void Ctl(params string[] arguments) => Process.Start("rabbitmqctl", arguments).WaitForExit();
 
         public static string Header(IBasicProperties properties, string key) => Encoding.UTF8.GetString((byte[])properties.Headers[key]);
     }

@@ -42,6 +42,26 @@ namespace RabbitMQOperator.Tests
         }
 
         [Fact]
+        public void CopiedParamsKeepQueueTypeAndCanBeCopiedAgain()
+        {
+            var copied = new RabbitMQBroadcastConnectionParams(new RabbitMQConnectionParams("localhost", null, null, null, "in", null, 0, 1, false, "quorum", Crypt));
+
+            var copy = copied.DeepCopy();
+
+            Assert.Equal("quorum", copy.QueueType);
+            Assert.Empty(copy.Arguments);
+        }
+
+        [Fact]
+        public void EqualsComparesParamsWithoutAResponseQueue()
+        {
+            var withoutResponseQueue = new RabbitMQConnectionParams("localhost", "guest", "guest", "/", "in", null, 0, 1, false, null, Crypt);
+
+            Assert.True(withoutResponseQueue.Equals(withoutResponseQueue.DeepCopy()));
+            Assert.False(withoutResponseQueue.Equals(new RabbitMQConnectionParams("localhost", "guest", "guest", "/", "in", "out", 0, 1, false, null, Crypt)));
+        }
+
+        [Fact]
         public void BuilderMakesOneConnectionPerQueueAndSkipsQueueWithoutNames()
         {
             var logPath = Path.GetTempFileName();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Text;
+using System.Threading;
 using CryptCmdlet.API;
 using CryptCmdlet.Workers;
 using LogCmdlet;
@@ -105,6 +106,50 @@ namespace RabbitMQOperator.Tests
             Assert.Equal("org.openiam.idm.srvc.mngsys.dto.ConnectorReplyDto", Broker.Header(reply.Properties, "__TypeId__"));
             Assert.Equal("c2", reply.Properties.CorrelationId);
             Assert.Equal("ping", (string)JObject.Parse(reply.Body)["identity"]);
+        }
+
+        [Fact]
+        public void NewParamsOnABroadcastReceiverBindTheNewNameAndLeaveTheCallersParams()
+        {
+            using (var channel = Broker.Channel())
+            {
+                channel.ExchangeDeclare("CONNECTOR_BROADCAST_EXCHANGE", "topic", true);
+            }
+            var received = new BlockingCollection<ReceiveMessageArgs>();
+            var newParams = Params("TestBroadcastQueueNew");
+            using (var receiver = Receiver(Params("TestBroadcastQueueOld"), CommunicationType.BroadcastDashboard, received))
+            using (var channel = Broker.Channel())
+            {
+                receiver.SetConnectionParams(newParams);
+                channel.BasicPublish("CONNECTOR_BROADCAST_EXCHANGE", "a.TestBroadcastQueueNew.b", null, Encoding.UTF8.GetBytes("{}"));
+
+                Assert.True(received.TryTake(out var broadcast, Wait));
+                broadcast.Ack();
+            }
+            Assert.Equal("TestBroadcastQueueNew", newParams.SendQueueName);
+            Assert.Null(newParams.ExchangeName);
+        }
+
+        [Fact]
+        public void RunAfterTheBrokerDropsTheConnectionLeavesOneConsumer()
+        {
+            Broker.Ctl("add_vhost", "test-drop");
+            Broker.Ctl("set_permissions", "-p", "test-drop", "guest", ".*", ".*", ".*");
+            var connectionParams = new RabbitMQConnectionParams("localhost", "guest", "guest", "test-drop", "test.receiver.drop", null, 5672, 1, false, null, new SymmetricCrypt(new DPAIPWorker()));
+            using (var receiver = Receiver(connectionParams, CommunicationType.Data, new BlockingCollection<ReceiveMessageArgs>()))
+            {
+                Broker.Ctl("close_all_connections", "-p", "test-drop", "test");
+                Assert.True(SpinWait.SpinUntil(() => !receiver.IsOpen, Wait));
+                receiver.Run();
+                // The client library retries a dropped connection after 5 s.
+                Thread.Sleep(TimeSpan.FromSeconds(7));
+
+                using (var connection = new ConnectionFactory { HostName = "localhost", VirtualHost = "test-drop" }.CreateConnection())
+                using (var channel = connection.CreateModel())
+                {
+                    Assert.Equal(1u, channel.QueueDeclarePassive("test.receiver.drop").ConsumerCount);
+                }
+            }
         }
 
         [Fact]
