@@ -56,15 +56,20 @@ namespace RabbitMQOperator.Communication
                     return;
                 }
 
-                _brokerCredentials.ExchangeName = "CONNECTOR_BROADCAST_EXCHANGE";
-                // Topic pattern with one word on each side, e.g. "a.dashboard.b" matches when
-                // SendQueueName is "dashboard".
-                _brokerCredentials.RoutingKey = $"*.{_brokerCredentials.SendQueueName}.*";
-                _brokerCredentials.Durable = false;
-                _brokerCredentials.Exclusive = false;
-                _brokerCredentials.AutoDelete = true;
-                _brokerCredentials.SendQueueName = "BROADCAST_QUEUE_" + Helper.Constants.ConnectorGuid.ToString();
+                ApplyBroadcastSettings();
             }
+        }
+
+        private void ApplyBroadcastSettings()
+        {
+            _brokerCredentials.ExchangeName = "CONNECTOR_BROADCAST_EXCHANGE";
+            // Topic pattern with one word on each side, e.g. "a.dashboard.b" matches when
+            // SendQueueName is "dashboard".
+            _brokerCredentials.RoutingKey = $"*.{_brokerCredentials.SendQueueName}.*";
+            _brokerCredentials.Durable = false;
+            _brokerCredentials.Exclusive = false;
+            _brokerCredentials.AutoDelete = true;
+            _brokerCredentials.SendQueueName = "BROADCAST_QUEUE_" + Helper.Constants.ConnectorGuid.ToString();
         }
 
         /// <summary>
@@ -207,12 +212,7 @@ namespace RabbitMQOperator.Communication
 
             if (_receiverType == CommunicationType.BroadcastDashboard)
             {
-                _brokerCredentials.ExchangeName = "CONNECTOR_BROADCAST_EXCHANGE";
-                _brokerCredentials.RoutingKey = $"*.{_brokerCredentials.SendQueueName}.*";
-                _brokerCredentials.Durable = false;
-                _brokerCredentials.Exclusive = false;
-                _brokerCredentials.AutoDelete = true;
-                _brokerCredentials.SendQueueName = "BROADCAST_QUEUE_" + Helper.Constants.ConnectorGuid.ToString();
+                ApplyBroadcastSettings();
             }
 
             Connect();
