@@ -48,9 +48,9 @@ namespace RabbitMQOperator.Workers
         {
             int _batchSize;
             RequestParams _requestParams;
-            ResponseBuilder2 _responseBuilder;
+            PowershellDataResponseBuilder _responseBuilder;
 
-            public ResponseSplitter(RequestParams requestParams, int batchSize, ResponseBuilder2 responseBuilder)
+            public ResponseSplitter(RequestParams requestParams, int batchSize, PowershellDataResponseBuilder responseBuilder)
             {
                 _batchSize = batchSize;
                 _requestParams = requestParams;
@@ -111,7 +111,7 @@ namespace RabbitMQOperator.Workers
 
             PowerShellExecutionResult _powerShellExecutionResult;
 
-            public UserResponseSplitter(PowerShellExecutionResult powerShellExecutionResult, RequestParams requestParams, int batchSize, ResponseBuilder2 responseBuilder) : base(requestParams, batchSize, responseBuilder)
+            public UserResponseSplitter(PowerShellExecutionResult powerShellExecutionResult, RequestParams requestParams, int batchSize, PowershellDataResponseBuilder responseBuilder) : base(requestParams, batchSize, responseBuilder)
             {
                 _powerShellExecutionResult = powerShellExecutionResult;
             }
@@ -138,7 +138,7 @@ namespace RabbitMQOperator.Workers
         {
             PowerShellExecutionResult _powerShellExecutionResult;
 
-            public GroupResponseSplitter(PowerShellExecutionResult powerShellExecutionResult, RequestParams requestParams, int batchSize, ResponseBuilder2 responseBuilder) : base(requestParams, batchSize, responseBuilder)
+            public GroupResponseSplitter(PowerShellExecutionResult powerShellExecutionResult, RequestParams requestParams, int batchSize, PowershellDataResponseBuilder responseBuilder) : base(requestParams, batchSize, responseBuilder)
             {
                 _powerShellExecutionResult = powerShellExecutionResult;
             }
@@ -198,7 +198,7 @@ namespace RabbitMQOperator.Workers
             /// CreateReponse must run first because it creates the response object that every
             /// setter writes to.
             /// </summary>
-            public void CreateResponse(ResponseBuilder2 responseBuilder)
+            public void CreateResponse(PowershellDataResponseBuilder responseBuilder)
             {
                 responseBuilder.CreateReponse(_requestParams);
                 if (!IsResponseSuccessful(_executionResultData)) responseBuilder.SetResponseFailStatus(GetMessageStringFromList(_executionResultData.ErrorMessages));
@@ -225,12 +225,12 @@ namespace RabbitMQOperator.Workers
         /// Holds one response at a time; every setter assumes CreateReponse has already been
         /// called.
         /// </summary>
-        class ResponseBuilder2
+        class PowershellDataResponseBuilder
         {
             PowershellDataResponse _powershellDataResponse;
             ILogManager _logManager;
 
-            public ResponseBuilder2(ILogManager logManager)
+            public PowershellDataResponseBuilder(ILogManager logManager)
             {
                 _logManager = logManager;
             }
@@ -313,7 +313,7 @@ namespace RabbitMQOperator.Workers
             int batchSize = (int)_batchSize;
 
             IEnumerable<PowershellDataResponse> powershellDataResponses;
-            ResponseBuilder2 responseBuilder = new ResponseBuilder2(_logManager);
+            PowershellDataResponseBuilder responseBuilder = new PowershellDataResponseBuilder(_logManager);
 
 
             // Exactly batchSize items still go out as a single message; splitting starts at
@@ -350,7 +350,7 @@ namespace RabbitMQOperator.Workers
         /// </summary>
         public string BuildSingleResponse(PowerShellExecutionResult executionResultData, RequestParams requestParams)
         {
-            ResponseBuilder2 responseBuilder = new ResponseBuilder2(_logManager);
+            PowershellDataResponseBuilder responseBuilder = new PowershellDataResponseBuilder(_logManager);
             ResponseDirector responseDirector = new ResponseDirector(executionResultData, requestParams);
             responseDirector.CreateResponse(responseBuilder);
 
