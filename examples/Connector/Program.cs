@@ -14,7 +14,7 @@ using RabbitMQOperator.Workers;
 using SharedModels.Entities;
 
 var log = LogHelper.LogManager;
-var crypt = new SymmetricCrypt(new DPAIPWorker());
+var crypt = new SymmetricCrypt(new DPAPIWorker());
 var responseBuilder = new ResponseBuilder(log);
 var receivers = new List<RabbitMQReceiver>();
 

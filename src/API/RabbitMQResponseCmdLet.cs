@@ -82,9 +82,9 @@ namespace RabbitMQOperator.API
             // Kept as a separate local only for passing to the builder; it is the same reference.
             var actualConfigurator = config;
 
-            // The builder gets a symmetric crypt backed by DPAIPWorker, presumably so it can
+            // The builder gets a symmetric crypt backed by DPAPIWorker, presumably so it can
             // decrypt stored settings such as credentials.
-            var connectionParamsBuilder = new RabbitMQConnectionParamsBuilder(new CryptCmdlet.API.SymmetricCrypt(new DPAIPWorker()), log);
+            var connectionParamsBuilder = new RabbitMQConnectionParamsBuilder(new CryptCmdlet.API.SymmetricCrypt(new DPAPIWorker()), log);
 
             connectionParamsBuilder.SetConfig(actualConfigurator);
 

@@ -8,7 +8,7 @@ namespace CryptCmdlet.Workers
     /// <summary>
     /// Unprotects bytes with DPAPI for the current user.
     /// </summary>
-    public class DPAIPWorker
+    public class DPAPIWorker
     {
         public byte[] Decrypt(byte[] data)
         {
@@ -24,9 +24,9 @@ namespace CryptCmdlet.API
     /// </summary>
     public class SymmetricCrypt
     {
-        private readonly DPAIPWorker _worker;
+        private readonly DPAPIWorker _worker;
 
-        public SymmetricCrypt(DPAIPWorker worker)
+        public SymmetricCrypt(DPAPIWorker worker)
         {
             _worker = worker;
         }

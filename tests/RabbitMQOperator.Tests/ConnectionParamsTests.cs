@@ -16,7 +16,7 @@ namespace RabbitMQOperator.Tests
 {
     public class ConnectionParamsTests
     {
-        static readonly SymmetricCrypt Crypt = new SymmetricCrypt(new DPAIPWorker());
+        static readonly SymmetricCrypt Crypt = new SymmetricCrypt(new DPAPIWorker());
 
         [Fact]
         public void EncryptedSettingIsDecrypted()

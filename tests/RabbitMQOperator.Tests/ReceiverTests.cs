@@ -24,7 +24,7 @@ namespace RabbitMQOperator.Tests
         static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
 
         static RabbitMQConnectionParams Params(string queue, string queueType = null) =>
-            new RabbitMQConnectionParams("localhost", "guest", "guest", "/", queue, "test.reply", 5672, 1, false, queueType, new SymmetricCrypt(new DPAIPWorker()));
+            new RabbitMQConnectionParams("localhost", "guest", "guest", "/", queue, "test.reply", 5672, 1, false, queueType, new SymmetricCrypt(new DPAPIWorker()));
 
         static RabbitMQReceiver Receiver(RabbitMQConnectionParams connectionParams, CommunicationType type, BlockingCollection<ReceiveMessageArgs> received)
         {
@@ -135,7 +135,7 @@ namespace RabbitMQOperator.Tests
         {
             Broker.Ctl("add_vhost", "test-drop");
             Broker.Ctl("set_permissions", "-p", "test-drop", "guest", ".*", ".*", ".*");
-            var connectionParams = new RabbitMQConnectionParams("localhost", "guest", "guest", "test-drop", "test.receiver.drop", null, 5672, 1, false, null, new SymmetricCrypt(new DPAIPWorker()));
+            var connectionParams = new RabbitMQConnectionParams("localhost", "guest", "guest", "test-drop", "test.receiver.drop", null, 5672, 1, false, null, new SymmetricCrypt(new DPAPIWorker()));
             using (var receiver = Receiver(connectionParams, CommunicationType.Data, new BlockingCollection<ReceiveMessageArgs>()))
             {
                 Broker.Ctl("close_all_connections", "-p", "test-drop", "test");

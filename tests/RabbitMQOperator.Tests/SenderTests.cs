@@ -14,7 +14,7 @@ namespace RabbitMQOperator.Tests
         {
             Broker.Declare("test.sender.given");
             Broker.Declare("test.sender.configured");
-            var connectionParams = new RabbitMQConnectionParams("localhost", "guest", "guest", "/", "test.sender.in", "test.sender.configured", 5672, 1, false, null, new SymmetricCrypt(new DPAIPWorker()));
+            var connectionParams = new RabbitMQConnectionParams("localhost", "guest", "guest", "/", "test.sender.in", "test.sender.configured", 5672, 1, false, null, new SymmetricCrypt(new DPAPIWorker()));
 
             using (var sender = new RabbitMQDataSender(connectionParams, LogHelper.LogManager))
             {
