@@ -79,14 +79,11 @@ namespace RabbitMQOperator.API
                 throw new Exception("LogHelper.Config is NULL");
             }
 
-            // Kept as a separate local only for passing to the builder; it is the same reference.
-            var actualConfigurator = config;
-
-            // The builder gets a symmetric crypt backed by DPAPIWorker, presumably so it can
-            // decrypt stored settings such as credentials.
+            // The builder gets a symmetric crypt backed by DPAPIWorker, so it can decrypt settings
+            // stored with the "enc:" prefix, such as credentials.
             var connectionParamsBuilder = new RabbitMQConnectionParamsBuilder(new CryptCmdlet.API.SymmetricCrypt(new DPAPIWorker()), log);
 
-            connectionParamsBuilder.SetConfig(actualConfigurator);
+            connectionParamsBuilder.SetConfig(config);
 
             // Returns an array, so one config can yield several broker connections.
             return connectionParamsBuilder.Build();
