@@ -72,8 +72,8 @@ namespace RabbitMQOperator.Communication
             if (!string.IsNullOrWhiteSpace(operation))
             {
                 responseTypeId = GetResponseType(typeId, requestId);
-                SetHeaderValue("API_NAME", operation);
-                SetHeaderValue("__TypeId__", responseTypeId);
+                SetHeaderValue(Helper.Constants.HeaderConstants.APIName, operation);
+                SetHeaderValue(Helper.Constants.HeaderConstants.ResponseType, responseTypeId);
             }                       
 
             var sendQueueName = "";
@@ -113,7 +113,7 @@ namespace RabbitMQOperator.Communication
                 // The empty exchange name routes by queue name, so sendQueueName must be the exact
                 // target queue.
                 channel.BasicPublish("", sendQueueName, properties, parameters);
-                _logManager?.WriteDBLog(1, $"Sent to OpenIAM: Operation = '{operation}', TypeId = '{responseTypeId}', queue = '{sendQueueName}'", null, requestId);
+                _logManager?.WriteDBLog(LogCmdlet.LogMessageType.MESSAGE, $"Sent to OpenIAM: Operation = '{operation}', TypeId = '{responseTypeId}', queue = '{sendQueueName}'", null, requestId);
                 if (LogResponse)
                 {
                     _logManager?.WriteDBLog(0, "Sent response: " + message, null, requestId);

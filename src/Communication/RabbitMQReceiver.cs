@@ -49,7 +49,7 @@ namespace RabbitMQOperator.Communication
             {
                 if (string.IsNullOrEmpty(_brokerCredentials.SendQueueName))
                 {
-                    _logManager.WriteDBLog(3, "Broadcast queue name is empty");
+                    _logManager.WriteDBLog(LogCmdlet.LogMessageType.ERROR, "Broadcast queue name is empty");
                     _isConfigured = false;
                     // Returning leaves _isConfigured false, so construction succeeds but Connect
                     // later throws.
@@ -259,7 +259,7 @@ namespace RabbitMQOperator.Communication
             string typeId = "";
             var messageArgs = e.Body;
             var msg = Encoding.UTF8.GetString(messageArgs.ToArray());
-            string operation = e.BasicProperties.Headers?.ContainsKey("API_NAME") == true ? Encoding.UTF8.GetString(e.BasicProperties.Headers["API_NAME"] as byte[]) : string.Empty;
+            string operation = e.BasicProperties.Headers?.ContainsKey(Helper.Constants.HeaderConstants.APIName) == true ? Encoding.UTF8.GetString(e.BasicProperties.Headers[Helper.Constants.HeaderConstants.APIName] as byte[]) : string.Empty;
             string replyTo = !string.IsNullOrEmpty(e.BasicProperties.ReplyTo) ? e.BasicProperties.ReplyTo : string.Empty;
 
             if (e.BasicProperties.Headers?.ContainsKey("__TypeId__") == true)
