@@ -96,9 +96,7 @@ namespace RabbitMQOperator.Communication
             #endregion
 
             // A new connection and channel are opened and closed for every message sent.
-            var factory = SetupConnectionFactory();
-
-            using (var connection = factory.CreateConnection())
+            using (var connection = SetupConnectionFactory().CreateConnection())
             using (var channel = connection.CreateModel())
             {
                 var properties = channel.CreateBasicProperties();
@@ -109,10 +107,9 @@ namespace RabbitMQOperator.Communication
                 {
                     properties.CorrelationId = correlationID;
                 }
-                var parameters = Encoding.UTF8.GetBytes(message);
                 // The empty exchange name routes by queue name, so sendQueueName must be the exact
                 // target queue.
-                channel.BasicPublish("", sendQueueName, properties, parameters);
+                channel.BasicPublish("", sendQueueName, properties, Encoding.UTF8.GetBytes(message));
                 _logManager?.WriteDBLog(LogCmdlet.LogMessageType.MESSAGE, $"Sent to OpenIAM: Operation = '{operation}', TypeId = '{responseTypeId}', queue = '{sendQueueName}'", null, requestId);
                 if (LogResponse)
                 {

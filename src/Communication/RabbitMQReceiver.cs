@@ -257,8 +257,7 @@ namespace RabbitMQOperator.Communication
         private void HandleMessage(BasicDeliverEventArgs e)
         {
             string typeId = "";
-            var messageArgs = e.Body;
-            var msg = Encoding.UTF8.GetString(messageArgs.ToArray());
+            var msg = Encoding.UTF8.GetString(e.Body.ToArray());
             string operation = e.BasicProperties.Headers?.ContainsKey(Helper.Constants.HeaderConstants.APIName) == true ? Encoding.UTF8.GetString(e.BasicProperties.Headers[Helper.Constants.HeaderConstants.APIName] as byte[]) : string.Empty;
             string replyTo = !string.IsNullOrEmpty(e.BasicProperties.ReplyTo) ? e.BasicProperties.ReplyTo : string.Empty;
 

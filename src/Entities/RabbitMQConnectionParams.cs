@@ -86,9 +86,9 @@ namespace RabbitMQOperator.Entities
             if(this.Arguments != null) 
             {
                 copy.Arguments = new Dictionary<string, object>();
-                foreach (var key in this.Arguments)
+                foreach (var argument in this.Arguments)
                 {
-                    copy.Arguments.Add(key.Key, key.Value);
+                    copy.Arguments.Add(argument.Key, argument.Value);
                 }
             }
 

@@ -29,7 +29,7 @@ namespace RabbitMQOperator.Workers
         {
             _logManager = logManager;
             //ensure that batchSize is no less than 1
-            _batchSize = Convert.ToUInt32(batchSize > 0 ? batchSize : 1);
+            _batchSize = batchSize > 0 ? batchSize : 1;
         }
 
         /// <summary>
@@ -70,15 +70,14 @@ namespace RabbitMQOperator.Workers
                 List<PowershellDataResponse> responses = new List<PowershellDataResponse>();
 
                 JToken[] array = null;
-                int batchSize = _batchSize;
 
                 var totalArray = GetArray() ?? new JArray();
 
-                for (var startFrom = 0; startFrom < totalArray.Count; startFrom += batchSize)
+                for (var startFrom = 0; startFrom < totalArray.Count; startFrom += _batchSize)
                 {
                     // The last slice is shorter when the count is not a multiple of the batch
                     // size.
-                    if (totalArray.Count - startFrom >= batchSize) array = new JToken[batchSize];
+                    if (totalArray.Count - startFrom >= _batchSize) array = new JToken[_batchSize];
                     else array = new JToken[totalArray.Count - startFrom];
 
                     for (int i = 0; i < array.Length; i++)
