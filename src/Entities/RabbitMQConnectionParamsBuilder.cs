@@ -26,9 +26,9 @@ namespace RabbitMQOperator.Entities
             _logManager = logManager ?? throw new ArgumentNullException(nameof(logManager));
         }
 
-		public void SetConfig(ConfigInstance configurator)
+		public void SetConfig(ConfigInstance configInstance)
         {
-            _configInstance = configurator;
+            _configInstance = configInstance;
         }
 
         /// <summary>

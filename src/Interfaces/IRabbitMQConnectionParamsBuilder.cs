@@ -8,7 +8,7 @@ namespace RabbitMQOperator.Interfaces
     /// </summary>
     public interface IRabbitMQConnectionParamsBuilder
     {
-        void SetConfig(ConfigInstance configurator);
+        void SetConfig(ConfigInstance configInstance);
         RabbitMQConnectionParams[] Build();
     }
 }
