@@ -346,8 +346,6 @@ namespace RabbitMQOperator.Communication
             }
             #endregion
 
-            _connection?.Dispose();
-            _connection = null;
             _connectionFactory = null;
             _consumer = null;
             _brokerCredentials = null;
